@@ -14,8 +14,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace PolskiTerminal;
-
 internal sealed class BaconRpgSlownik
 {
     /// <summary>
