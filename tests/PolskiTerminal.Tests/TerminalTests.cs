@@ -72,7 +72,7 @@ public class TerminalTests
     public void BrakPlikuZasobu_OstrzegaAResztaDziala(string plik, string ostrzezenie)
     {
         using var sesja = new Sesja(zmienZasoby: zasoby => File.Delete(Path.Combine(zasoby, plik)));
-        Assert.Contains("[Warning:" , sesja.Log);
+        Assert.Contains("[Warning:", sesja.Log);
         Assert.Contains(ostrzezenie, sesja.Log);
         Assert.Contains("Wąż jeziorny", sesja.Run("biodiversity serpent.name"));
         Assert.Contains("Witaj w terminalu statku.", sesja.Run("welcome"));
