@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -39,10 +40,19 @@ public sealed class Gra
         Paths.GameRootPath = Path.GetFullPath(gameFolder);
         Paths.ConfigPath = Path.Combine(Paths.GameRootPath, "BepInEx", "config");
         Paths.ManagedPath = Path.Combine(Paths.GameRootPath, "Managed");
+        AssemblyLoadContext.Default.Resolving -= FromZapas;
+        AssemblyLoadContext.Default.Resolving += FromZapas;
         PolskiJsonPreloader.Initialize();
         Chainloader.PluginInfos.Clear();
         foreach (Type mod in Mods) Load(mod, mod.Assembly.Location);
         Load(typeof(PolskiTerminal), pluginLocation ?? typeof(PolskiTerminal).Assembly.Location);
+    }
+
+    /// <summary>A library the game folder didn't give (Newtonsoft.Json), from the Zapas folder beside the host.</summary>
+    private static Assembly FromZapas(AssemblyLoadContext context, AssemblyName name)
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, "Zapas", name.Name + ".dll");
+        return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
     }
 
     public static int Main(string[] args)
