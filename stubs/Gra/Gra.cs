@@ -34,14 +34,15 @@ public sealed class Gra
     private readonly StarMapUi starMap = new StarMapUi();
     public readonly Terminal Terminal = new Terminal();
 
+    /// <summary>Once a process, before the first game starts the preloader.</summary>
+    static Gra() => AssemblyLoadContext.Default.Resolving += FromZapas;
+
     /// <param name="pluginLocation">Where the plugin DLL is taken to be; its own build by default.</param>
     public Gra(string gameFolder, string pluginLocation = null)
     {
         Paths.GameRootPath = Path.GetFullPath(gameFolder);
         Paths.ConfigPath = Path.Combine(Paths.GameRootPath, "BepInEx", "config");
         Paths.ManagedPath = Path.Combine(Paths.GameRootPath, "Managed");
-        AssemblyLoadContext.Default.Resolving -= FromZapas;
-        AssemblyLoadContext.Default.Resolving += FromZapas;
         PolskiJsonPreloader.Initialize();
         Chainloader.PluginInfos.Clear();
         foreach (Type mod in Mods) Load(mod, mod.Assembly.Location);
