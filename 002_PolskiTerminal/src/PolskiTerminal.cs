@@ -153,6 +153,9 @@ public sealed class PolskiTerminal : BaseUnityPlugin
             {
                 throw new InvalidDataException("Słownik terminala jest pusty: " + sciezka);
             }
+            // The tables are static, so a dictionary from an earlier start is dropped first.
+            Teksty.Clear();
+            TekstyBezOstepow.Clear();
             foreach (Wpis wpis in slownik.Entries)
             {
                 // Each entry is stored under both key forms so ZnajdzOdpowiedz can fall back from
@@ -352,7 +355,9 @@ public sealed class PolskiTerminal : BaseUnityPlugin
         {
             return;
         }
-        // Missing fields are skipped, so the postfix only touches fields this add-on version has.
+        // Missing fields are skipped, so the postfix only touches fields this add-on version has;
+        // fields gathered by an earlier start are dropped first.
+        polaOdprawy.Clear();
         foreach (string nazwaPola in new[] { "_headerLeftText", "_briefingStatusText",
                                              "_briefingInfoBody", "_briefingWeatherText",
                                               "_briefingFooterText", "_hintText" })

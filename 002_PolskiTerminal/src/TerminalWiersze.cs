@@ -19,7 +19,7 @@ internal sealed class TerminalWiersze
     /// Splits a fragment into leading border, core and trailing border; for example, "║  Rend   ║"
     /// gives "║  ", "Rend" and "   ║".
     /// </summary>
-    static readonly Regex Obramowanie = new Regex(@"^([\s║╢╟│╭╮*]*)(.*?)([\s║╢╟│&^╯╰]*)$");
+    static readonly Regex Obramowanie = new Regex(@"^([\s║╢╟│╭╮*]*)(.*?)([\s║╢╟│╮╯╰]*)$");
     /// <summary>
     /// Matches a first cell of one or two words that is followed by at least two spaces or by the
     /// end of the fragment.
@@ -34,7 +34,11 @@ internal sealed class TerminalWiersze
     /// produced them.
     /// </summary>
     static readonly Regex PogodaTrasy = new Regex(@"^((?:Aktualna pogoda|Czas na księżycu|Pogoda):\s*)([^.]+)(\.?$)");
-    static readonly Regex Kolumny = new Regex(@"\b(Name|Price|Owned|Two-handed\?|MOON|PRICE|WEATHER|OWNED)(?=\s|\||$)");
+    /// <summary>
+    /// The spaces after a column name are taken too, so a longer Polish name fills them and the
+    /// next column stays where it was.
+    /// </summary>
+    static readonly Regex Kolumny = new Regex(@"\b(Name|Price|Owned|Two-handed\?|MOON|PRICE|WEATHER|OWNED)(?=\s|\||$)( *)");
     /// <summary>
     /// Recognizes store and moon-catalog header rows; it is checked against the whole line with
     /// tags removed.
@@ -135,7 +139,7 @@ internal sealed class TerminalWiersze
             {
                 przetłumaczony = Kolumny.Replace(
                     przetłumaczony,
-                    m => NazwyKolumn[m.Value].PadRight(m.Length));
+                    m => (NazwyKolumn[m.Groups[1].Value] + (m.Groups[2].Length > 0 ? " " : "")).PadRight(m.Length));
             }
             przetłumaczony = PogodaTrasy.Replace(
                 przetłumaczony,

@@ -86,8 +86,9 @@ public class ModyTests
     [Fact]
     public void BaconRpgSlownik_WzorceRegulyIWielkieLitery()
     {
-        var slownik = Slownik("# x\nScout\tZwiadowca\n{0} vs {0}: {1:N0} pts\t{1} pkt ($) dla {0}\nr:^Rank (\\d+)$\tRanga $1\n");
+        var slownik = Slownik("# x\nScout\tZwiadowca\n—\tbrak\n{0} vs {0}: {1:N0} pts\t{1} pkt ($) dla {0}\nr:^Rank (\\d+)$\tRanga $1\n");
         Assert.Equal("ZWIADOWCA", slownik.Tlumacz("SCOUT"));
+        Assert.Equal("brak", slownik.Tlumacz("—"));
         Assert.Equal("7 pkt ($) dla Ann", slownik.Tlumacz("Ann vs Ann: 7 pts"));
         Assert.Equal("Ann vs Bob: 7 pts", slownik.Tlumacz("Ann vs Bob: 7 pts"));
         Assert.Equal("  <b>Zwiadowca</b> · Ranga 3", slownik.Tlumacz("  <b>Scout</b> · Rank 3"));

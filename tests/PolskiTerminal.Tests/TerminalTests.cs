@@ -46,6 +46,16 @@ public class TerminalTests
     }
 
     [Fact]
+    public void PonownyStart_ZapominaSlownikPoprzedniego()
+    {
+        new Sesja().Dispose();
+        using var sesja = new Sesja(zmienZasoby: zasoby => File.WriteAllText(Path.Combine(zasoby, "PolskiTerminal.json"),
+            "{\"Entries\":[{\"Original\":\"You cannot afford this item.\",\"Polish\":\"Nie stać cię.\"}]}"));
+        Assert.Contains("Wczytano odpowiedzi terminala: 1", sesja.Log);
+        Assert.Equal(Sesja.Znacznik + "Welcome to the ship's terminal.\nType HELP for a list of commands.\n\n", sesja.Run("welcome"));
+    }
+
+    [Fact]
     public void BezFolderuResources_CzytaZKonfiguracjiIZostawiaModyPoAngielsku()
     {
         string zapas = null;
@@ -106,7 +116,7 @@ public class TerminalTests
         Assert.Equal(Sesja.Znacznik + "Katalog księżyców\nŁopata  $30\nSomething else\n", sesja.Run("lista"));
         string sklep = sesja.Run("store");
         Assert.Contains("<color=#ffd700>Witaj w sklepie Kompanii.</color>", sklep);
-        Assert.Contains("Nazwa          Cena    Szt.", sklep);
+        Assert.Contains("\n  Nazwa         Cena    Szt. \n", sklep);
         Assert.Contains("Latarka    $15", sklep);
         string ksiezyce = sesja.Run("moons");
         Assert.Contains("CEL           CENA    POGODA", ksiezyce);
@@ -123,6 +133,8 @@ public class TerminalTests
         Assert.Equal("║  Katalog księżyców   ║\npierwszy foo\nFoggy  (Foggy)",
             wiersze.Tlumacz("║  Moons catalog   ║\nfoo bar\nFoggy  (Foggy)", false));
         Assert.Equal("Mgła  (Mgła)", wiersze.Tlumacz("Foggy  (Foggy)", true));
+        Assert.Equal("╭ Katalog księżyców ╮", wiersze.Tlumacz("╭ Moons catalog ╮", false));
+        Assert.Equal("Nazwa Cena  Szt. \n| Nazwa | Cena  |", wiersze.Tlumacz("Name  Price Owned\n| Name | Price |", false));
         File.Delete(plik);
     }
 

@@ -307,9 +307,8 @@ internal sealed class BaconRpgSlownik
     private bool Szukaj(string tekst, out string pl)
     {
         if (!teksty.TryGetValue(tekst, out pl)) return false;
-        // Text with no letters also equals its upper-case form, so its translation is upper-cased
-        // too.
-        if (tekst == tekst.ToUpperInvariant()) pl = pl.ToUpperInvariant();
+        // Only text with cased letters, all of them capitals, gets an upper-cased translation.
+        if (tekst == tekst.ToUpperInvariant() && tekst != tekst.ToLowerInvariant()) pl = pl.ToUpperInvariant();
         return true;
     }
 
