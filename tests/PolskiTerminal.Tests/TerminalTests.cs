@@ -117,7 +117,7 @@ public class TerminalTests
         string sklep = sesja.Run("store");
         Assert.Contains("<color=#ffd700>Witaj w sklepie Kompanii.</color>", sklep);
         Assert.Contains("\n  Nazwa         Cena    Szt. \n", sklep);
-        Assert.Contains("Latarka    $15", sklep);
+        Assert.Contains("Latarka       $15", sklep);
         string ksiezyce = sesja.Run("moons");
         Assert.Contains("CEL           CENA    POGODA", ksiezyce);
         Assert.Contains("* Vesta       $0      (Mgła)", ksiezyce);
