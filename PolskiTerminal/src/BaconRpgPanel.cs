@@ -84,10 +84,10 @@ internal static class BaconRpgPanel
             {
                 harmony.Patch(para, prefix: prefiks);
             }
-            MethodInfo aktRow = AccessTools.DeclaredMethod(ekranKariery, "FileRow");
-            if (aktRow != null)
+            MethodInfo wierszAkt = AccessTools.DeclaredMethod(ekranKariery, "FileRow");
+            if (wierszAkt != null)
             {
-                harmony.Patch(aktRow, new HarmonyMethod(typeof(BaconRpgPanel), "PrzetlumaczWierszAkt"));
+                harmony.Patch(wierszAkt, new HarmonyMethod(typeof(BaconRpgPanel), "PrzetlumaczWierszAkt"));
             }
         }
         Type lgu = bacon.GetType("BaconRPG.Lgu");

@@ -117,10 +117,10 @@ public sealed class PolskiTerminal : BaseUnityPlugin
 
         // A Resources folder beside the plugin DLL wins; otherwise files are read from the BepInEx
         // config folder, and the mod-language patches are then not enabled at all.
-        string zasobyKonstrukcyjne = Path.Combine(Path.GetDirectoryName(Info.Location), "Resources");
-        zasoby = Directory.Exists(zasobyKonstrukcyjne) ? zasobyKonstrukcyjne : Paths.ConfigPath;
+        string zasobyWtyczki = Path.Combine(Path.GetDirectoryName(Info.Location), "Resources");
+        zasoby = Directory.Exists(zasobyWtyczki) ? zasobyWtyczki : Paths.ConfigPath;
         harmony = new Harmony(Info.Metadata.GUID);
-        if (zasoby == zasobyKonstrukcyjne)
+        if (zasoby == zasobyWtyczki)
             new PolskieJezykiModow(harmony, Logger, zasoby).Wlacz();
 
         // Kept in its own try so a failure there only logs a warning and the terminal translation
@@ -318,14 +318,14 @@ public sealed class PolskiTerminal : BaseUnityPlugin
         // ModernPages obcina nazwę do szerokości kolumny; zostaje pełna nazwa.
         Type modernPages = AccessTools.TypeByName("BaconTerminal.ModernPages");
         MethodInfo fit = AccessTools.DeclaredMethod(modernPages, "Fit", new[] { typeof(string), typeof(int) });
-        foreach (CodeInstruction zastepowana in instrukcje)
+        foreach (CodeInstruction instrukcja in instrukcje)
         {
-            if (fit != null && zastepowana.Calls(fit))
+            if (fit != null && instrukcja.Calls(fit))
             {
-                zastepowana.opcode = OpCodes.Pop;
-                zastepowana.operand = null;
+                instrukcja.opcode = OpCodes.Pop;
+                instrukcja.operand = null;
             }
-            yield return zastepowana;
+            yield return instrukcja;
         }
     }
 
@@ -498,10 +498,10 @@ public sealed class PolskiTerminal : BaseUnityPlugin
         FieldInfo tytul = AccessTools.Field(__originalMethod.DeclaringType, "Title");
         MethodInfo tlumacz = AccessTools.DeclaredMethod(
             typeof(PolskiTerminal), nameof(TlumaczWInteraktywnymTerminalu));
-        foreach (CodeInstruction zastepowana in instrukcje)
+        foreach (CodeInstruction instrukcja in instrukcje)
         {
-            yield return zastepowana;
-            if (zastepowana.LoadsField(tytul))
+            yield return instrukcja;
+            if (instrukcja.LoadsField(tytul))
                 yield return new CodeInstruction(OpCodes.Call, tlumacz);
         }
     }
@@ -513,12 +513,12 @@ public sealed class PolskiTerminal : BaseUnityPlugin
             __originalMethod.DeclaringType, "GetApplicationText");
         MethodInfo tlumacz = AccessTools.DeclaredMethod(
             typeof(PolskiTerminal), nameof(TlumaczKontrakty));
-        foreach (CodeInstruction zastepowana in instrukcje)
+        foreach (CodeInstruction instrukcja in instrukcje)
         {
-            yield return zastepowana;
+            yield return instrukcja;
             // After GetApplicationText pushes its string, ldarg_0 pushes the application instance,
             // and TlumaczKontrakty consumes both and leaves the translated string.
-            if (zastepowana.Calls(tekstAplikacji))
+            if (instrukcja.Calls(tekstAplikacji))
             {
                 yield return new CodeInstruction(OpCodes.Ldarg_0);
                 yield return new CodeInstruction(OpCodes.Call, tlumacz);

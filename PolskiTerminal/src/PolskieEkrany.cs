@@ -115,10 +115,10 @@ internal static class PolskieEkrany
 
         // A priority of -200 makes this postfix run late among postfixes, and it is also ordered
         // after the Harmony patch with the given ID, so it sees the text other patches produced.
-        var potomek = new HarmonyMethod(typeof(PolskieEkrany), nameof(MonitorPoAktualizacji));
-        potomek.priority = -200;
-        potomek.after = new[] { "baconterminal" };
-        harmony.Patch(aktualizacja, postfix: potomek);
+        var postfiks = new HarmonyMethod(typeof(PolskieEkrany), nameof(MonitorPoAktualizacji));
+        postfiks.priority = -200;
+        postfiks.after = new[] { "baconterminal" };
+        harmony.Patch(aktualizacja, postfix: postfiks);
     }
 
     /// <summary>Tłumaczy surowy tekst monitora bez zmiany kolejności linii ani odstępów.</summary>

@@ -142,10 +142,10 @@ internal sealed class PolskieJezykiModow
 
         try
         {
-            var sygnatura = Stopwatch.StartNew();
+            var stoper = Stopwatch.StartNew();
             var liczbaWpisow = dodaj(info.Instance.GetType().Assembly);
             logger.LogInfo("Polski język: " + nazwa + " (" + liczbaWpisow
-                + " wpisów, " + sygnatura.ElapsedMilliseconds + " ms).");
+                + " wpisów, " + stoper.ElapsedMilliseconds + " ms).");
         }
         catch (Exception blad)
         {
@@ -234,7 +234,7 @@ internal sealed class PolskieJezykiModow
         }
 
         var plik = XDocument.Load(Path.Combine(zasoby, "Coroner.pl-pl.xml"));
-        var wpisy = (XElement)plik.Root.Element("strings");
+        var wpisy = plik.Root.Element("strings");
         // Each child element's name is a tag, and its text attribute is a variant. Repeated names
         // form one group in document order; for example, two X elements and one Y element give X
         // two variants and Y one.
